@@ -1,0 +1,9 @@
+namespace Lornevia.CommonAndInterfaces.ManagedInterfaces
+{
+	public interface IPlugStatus
+	{
+		int Number { get; set; }
+		string Name { get; set; }
+		bool On { get; set; }
+	}
+}
