@@ -72,7 +72,7 @@ namespace Lornevia.CommonAndInterfaces.Network
 		#region Members
 
 		private TelnetWrapper telnetWrapper = null;
-		private ReadMode readMode = ReadMode.NoReading;
+		private volatile ReadMode readMode = ReadMode.NoReading;
 
 		private Dictionary<String, IPlugStatus> plugList = new Dictionary<string, IPlugStatus>(8);
 
@@ -274,7 +274,9 @@ namespace Lornevia.CommonAndInterfaces.Network
 
 		private void statusTimer_Elapsed(object sender, System.Timers.ElapsedEventArgs e)
 		{
-			this.readMode = ReadMode.Timeout;
+			// A reply that already ended the read keeps its list.
+			if (this.readMode == ReadMode.PlugStatus)
+				this.readMode = ReadMode.Timeout;
 		} 
 		#endregion // Plug Status
 		#endregion // Helper
