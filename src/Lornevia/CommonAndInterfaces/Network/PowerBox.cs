@@ -243,7 +243,7 @@ namespace Lornevia.CommonAndInterfaces.Network
 						// A plug line needs at least four '|' fields; field 3 equal to "ON" means
 						// switched on, anything else off.
 						IPlugStatus plugStatus = new PlugStatus(
-						    Convert.ToInt32(splits[0]), splits[1], splits[3] == "ON" ? true : false);
+						    Convert.ToInt32(splits[0]), splits[1], splits[3] == "ON");
 
 						// Entries are keyed by the plug number text, so a repeated read updates
 						// the same status objects in place.
