@@ -54,7 +54,7 @@ namespace Lornevia.CommonAndInterfaces.Network
 			}
 
 			#endregion
-		} // IPlugStatus
+		} // PlugStatus
 
 		#endregion
 
@@ -83,7 +83,7 @@ namespace Lornevia.CommonAndInterfaces.Network
 
 		#endregion // Members
 
-		#region com
+		#region Constructor
 
 		public PowerBox(string host, int port)
 		{
@@ -97,7 +97,7 @@ namespace Lornevia.CommonAndInterfaces.Network
 			this.telnetWrapper.Port = port;
 			this.telnetWrapper.Connect();
 		}
-		#endregion // com
+		#endregion // Constructor
 
 		#region IPowerBox
 
